@@ -24,7 +24,7 @@ namespace CallaNo
         private static int Main(string[] args)
         {
             Application.EnableVisualStyles();
-            string d = AppDomain.CurrentDomain.BaseDirectory;
+            string klasor = AppDomain.CurrentDomain.BaseDirectory;
             string veri = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CallaNo");
             try
             {
@@ -44,7 +44,7 @@ namespace CallaNo
             bool gpuZorla = false;
             try
             {
-                string ini = Path.Combine(d, "CallaNo.ini");
+                string ini = Path.Combine(klasor, "CallaNo.ini");
                 if (File.Exists(ini))
                 {
                     foreach (string ham in File.ReadAllLines(ini, Encoding.UTF8))
@@ -74,14 +74,14 @@ namespace CallaNo
             if (exe == null)
             {
                 // Tarayıcı bulunamadı — kullanıcıya seçenek sun
-                DialogResult cv = MessageBox.Show(
+                DialogResult cevap = MessageBox.Show(
                     "CallaNo icin bilgisayarda Microsoft Edge veya Google Chrome bulunamadi.\r\n\r\n" +
                     "Evet: Oyunu varsayilan tarayicinizda acar.\r\nHayir: Microsoft Edge indirme sayfasini acar.",
                     "CallaNo", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation);
                 try
                 {
-                    if (cv == DialogResult.Yes) Process.Start(adres);
-                    else if (cv == DialogResult.No) Process.Start("https://www.microsoft.com/edge");
+                    if (cevap == DialogResult.Yes) Process.Start(adres);
+                    else if (cevap == DialogResult.No) Process.Start("https://www.microsoft.com/edge");
                 }
                 catch { }
                 // Exit code 2 means no browser was found, whichever button was chosen; 1 means
@@ -90,13 +90,13 @@ namespace CallaNo
             }
 
             // --- Oyunu KENDİ penceresinde aç (--app=: adres çubuğu/sekme/menü yok) ---
-            string veri2 = Path.Combine(veri, "tarayici"); // oyunun kendi çerezleri/ayarları — ana tarayıcı profilinden ayrı
+            string profil = Path.Combine(veri, "tarayici"); // oyunun kendi çerezleri/ayarları — ana tarayıcı profilinden ayrı
             // If creating the profile folder fails, the launch still goes ahead; the browser gets
             // the same path.
-            try { Directory.CreateDirectory(veri2); } catch { }
+            try { Directory.CreateDirectory(profil); } catch { }
             // The address is wrapped in double quotes here, which is why the ini reader rejects
             // any address containing a quote character: one would end the --app argument early.
-            string bayraklar = "--app=\"" + adres + "\" --user-data-dir=\"" + veri2 + "\" --window-size=" + gen + "," + yuk +
+            string bayraklar = "--app=\"" + adres + "\" --user-data-dir=\"" + profil + "\" --window-size=" + gen + "," + yuk +
                                " --no-first-run --no-default-browser-check --autoplay-policy=no-user-gesture-required --disable-renderer-backgrounding --disable-background-timer-throttling --disable-backgrounding-occluded-windows --disable-features=Translate,CalculateNativeWinOcclusion" +
                                (gpuZorla ? " --ignore-gpu-blocklist" : "");
             // Logs only from " --window-size" onward, so the game address and profile folder are
