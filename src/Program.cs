@@ -101,7 +101,7 @@ namespace CallaNo
                                (gpuZorla ? " --ignore-gpu-blocklist" : "");
             // Logs only from " --window-size" onward, so the game address and profile folder are
             // left out of this line; the address is already logged at start-up.
-            Yaz("Bayraklar: " + bayraklar.Substring(bayraklar.IndexOf(" --window-size", System.StringComparison.Ordinal)));
+            Yaz("Bayraklar: " + bayraklar.Substring(bayraklar.IndexOf(" --window-size", StringComparison.Ordinal)));
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo(exe, bayraklar);
